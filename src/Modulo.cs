@@ -47,7 +47,8 @@ namespace Modulo
             ack = "";
             CodigoError = "";
             DescripcionError = "";
-            UuidArray = Valor(valores, "UuidArray").Length > 0 ? Valor(valores, "UuidArray").Split(',') : new string[0];
+            string uuids = Valor(valores, "UuidArray");
+            UuidArray = uuids.Length > 0 ? uuids.Split(',') : new string[0];
             Cuenta = Valor(valores, "Cuenta");
             Token = Valor(valores, "Token");
             RutaArchivoOut = Valor(valores, "RutaArchivoOut");

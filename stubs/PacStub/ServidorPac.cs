@@ -188,14 +188,13 @@ namespace PacStub
             List<string> uuids = new List<string>();
             foreach (XmlElement folio in raiz.SelectNodes("//*[local-name()='UUID' or local-name()='Folio']"))
                 uuids.Add(folio.LocalName == "UUID" ? folio.InnerText : folio.GetAttribute("UUID"));
+            if (mensaje.Length == 0 && uuids.Count == 0)
+                mensaje = "La solicitud no trae UUID";
             foreach (string uuid in uuids)
                 if (mensaje.Length == 0 && (!mTimbres.ContainsKey(uuid) || mTimbres[uuid].RfcEmisor != raiz.GetAttribute("RfcEmisor")))
                     mensaje = "El UUID " + uuid + " no fue timbrado para el RFC " + raiz.GetAttribute("RfcEmisor");
-            if (mensaje.Length > 0 || uuids.Count == 0)
-            {
-                mensaje = mensaje.Length > 0 ? mensaje : "La solicitud no trae UUID";
+            if (mensaje.Length > 0)
                 return null;
-            }
 
             StringBuilder acuse = new StringBuilder();
             acuse.AppendFormat("<Acuse xmlns=\"http://cancelacfd.sat.gob.mx\" Fecha=\"{0}\" RfcEmisor=\"{1}\">",
