@@ -367,7 +367,7 @@ namespace DalroFen
                 string strXMLSellado = xmlDocSellado.InnerXml.ToString();
 
                 XmlElement myXML = xmlDocSellado.DocumentElement;                
-                DocumentService WS = new DocumentService(mRutaRetTimbrarPruebas);
+                DocumentService WS = new DocumentService(mModoPruebas ? mRutaRetTimbrarPruebas : mRutaRetTimbrarProd);
                 WebSoapHeader h_T = new WebSoapHeader();
                 h_T.Username = mUser;
                 h_T.Password = mpwd;
@@ -743,20 +743,21 @@ namespace DalroFen
             global::DalroFen.CfdiWebService33.WebSoapHeader h = new global::DalroFen.CfdiWebService33.WebSoapHeader();
             h.Username = mUser;
             h.Password = mpwd;
-            string mXmlCfdi = File.ReadAllText(mRutaXMLCFDI);
-
-            tipoComprobante = "CFDI";
-
-            idxretenciones = mXmlCfdi.IndexOf("retenciones:Retenciones");
-            // Only an index above 1 counts as a withholding document, so a match at index 0 or 1
-            // keeps the type "CFDI".
-            if (idxretenciones > 1)
-            {
-                tipoComprobante = "Retencion";
-            }
 
             try
             {
+                string mXmlCfdi = File.ReadAllText(mRutaXMLCFDI);
+
+                tipoComprobante = "CFDI";
+
+                idxretenciones = mXmlCfdi.IndexOf("retenciones:Retenciones");
+                // Only an index above 1 counts as a withholding document, so a match at index 0 or 1
+                // keeps the type "CFDI".
+                if (idxretenciones > 1)
+                {
+                    tipoComprobante = "Retencion";
+                }
+
                 SelloCFDI.Cancelacion oCancelDoc = new SelloCFDI.Cancelacion();
                 mSelloCancelacion = oCancelDoc.CreaSelloCancelacion(ref mRutaCer, ref mRutaKey, ref mPwdKey, ref mRfc, ref mFecha, ref mUuid, ref tipoComprobante, ref mMotivoCancelacion, ref mUUIDsustitucion);
 
@@ -1210,8 +1211,7 @@ namespace DalroFen
             mRutaCancelaPruebas = Sat.GetXmlAttribute(mRutaArchivo, "CancelaPruebas", "LEVICOM");
             mRutaCancelaProd = Sat.GetXmlAttribute(mRutaArchivo, "CancelaProd", "LEVICOM");
             mRutaRetTimbrarPruebas = Sat.GetXmlAttribute(mRutaArchivo, "RetTimbrarPruebas", "LEVICOM");
-            // The production withholding endpoint is read from the RetTimbrarPruebas attribute.
-            mRutaRetTimbrarProd = Sat.GetXmlAttribute(mRutaArchivo, "RetTimbrarPruebas", "LEVICOM");
+            mRutaRetTimbrarProd = Sat.GetXmlAttribute(mRutaArchivo, "RetTimbrarProd", "LEVICOM");
         }
     }
 }

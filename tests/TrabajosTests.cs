@@ -159,6 +159,22 @@ namespace DalroFen.Tests
             byte[] sello = Convert.FromBase64String(timbre.OwnerDocument.DocumentElement.GetAttribute("Sello"));
             RSA publica = new X509Certificate2(Path.Combine(mCarpeta, "demo.cer")).GetRSAPublicKey();
             Assert.True(publica.VerifyData(Encoding.UTF8.GetBytes(cadena.ToString()), sello, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+
+            // With ModoPruebas=0 the document goes to RetTimbrarProd, not to the test address.
+            string rutas = Path.Combine(PacFixture.Salida, "RutasPac.xml"), original = File.ReadAllText(rutas);
+            File.WriteAllText(rutas, original.Replace("RetTimbrarPruebas=\"http://localhost:8733/", "RetTimbrarPruebas=\"http://localhost:1/"));
+            try
+            {
+                ruta = Copia("factura_sin_sellar.xml", "produccion.xml");
+                DalroFen produccion = new DalroFen(Configuracion("RutaArchivo=" + ruta).Replace("ModoPruebas=1", "ModoPruebas=0"));
+                produccion.TimbrarSinFirmaSat();
+                Assert.Equal("", produccion.DescripcionError);
+                Assert.NotNull(Timbre(File.ReadAllText(ruta)));
+            }
+            finally
+            {
+                File.WriteAllText(rutas, original);
+            }
         }
 
         [Fact]
@@ -223,6 +239,11 @@ namespace DalroFen.Tests
             Assert.Contains("contraseña", sello.DescripcionError);
             Assert.Equal(sello.DescripcionError, dalroFen.DescripcionError);
             Assert.Equal("", dalroFen.Ack);
+
+            DalroFen sinCfdi = new DalroFen(Configuracion("Accion=CANCELAR|Uuid=" + uuid + "|RutaArchivo="
+                + Path.Combine(mCarpeta, "cancelacion.xml") + "|RutaXMLCFDI=" + Path.Combine(mCarpeta, "noexiste.xml")));
+            sinCfdi.AsignarAccion();
+            Assert.Contains("noexiste.xml", sinCfdi.DescripcionError);
         }
     }
 }
