@@ -155,7 +155,7 @@ namespace DalroFen
                     {
                         XmlDocument xmlTimbradoTemp = new XmlDocument();
                         xmlTimbradoTemp.Load(strFileTemp);
-                        string XMLSellado = xmlTimbradoTemp.InnerXml.ToString();
+                        string XMLSellado = xmlTimbradoTemp.InnerXml;
 
                         if (mGuardarLog)
                         {
@@ -364,7 +364,7 @@ namespace DalroFen
 
                 XmlDocument xmlDocSellado = new XmlDocument();
                 xmlDocSellado.Load(strFileTemp);
-                string strXMLSellado = xmlDocSellado.InnerXml.ToString();
+                string strXMLSellado = xmlDocSellado.InnerXml;
 
                 XmlElement myXML = xmlDocSellado.DocumentElement;                
                 DocumentService WS = new DocumentService(mModoPruebas ? mRutaRetTimbrarPruebas : mRutaRetTimbrarProd);
@@ -465,7 +465,7 @@ namespace DalroFen
 
                 System.Xml.XmlDocument xmlTimbradoTemp = new System.Xml.XmlDocument();
                 xmlTimbradoTemp.Load(strFileTemp);
-                string XMLSellado = xmlTimbradoTemp.InnerXml.ToString();
+                string XMLSellado = xmlTimbradoTemp.InnerXml;
 
                 if (mGuardarLog)
                 {
@@ -626,7 +626,7 @@ namespace DalroFen
 
                 System.Xml.XmlDocument xmlTimbradoTemp = new System.Xml.XmlDocument();
                 xmlTimbradoTemp.Load(strFileTemp);
-                string XMLSellado = xmlTimbradoTemp.InnerXml.ToString();
+                string XMLSellado = xmlTimbradoTemp.InnerXml;
 
                 if (mGuardarLog)
                 {
@@ -830,7 +830,7 @@ namespace DalroFen
                         xmlCancelaTimbrado = new XmlDocument();
                         xmlCancelaTimbrado.InnerXml = Util.Util.DecodeBase64(responseDeserialize.Document);
                         requestNom = xmlCancelaTimbrado.InnerXml.ToUpper();
-                        if (requestNom.ToUpper().Contains("<A:ESTADO>"))
+                        if (requestNom.Contains("<A:ESTADO>"))
                         {
                             // "<A:ESTADO>" is 10 characters. The search runs on an upper-cased
                             // copy, so the extracted state is upper case whatever the service
@@ -914,7 +914,7 @@ namespace DalroFen
                         xmlCancelaTimbrado = new XmlDocument();
                         xmlCancelaTimbrado.InnerXml = Util.Util.DecodeBase64(responseDeserialize.Document);
                         requestNom = xmlCancelaTimbrado.InnerXml.ToUpper();
-                        if (requestNom.ToUpper().Contains("<A:ESTADO>"))
+                        if (requestNom.Contains("<A:ESTADO>"))
                         {
                             initialIdx = requestNom.IndexOf("<A:ESTADO>") + 10;
                             finalIdx = requestNom.IndexOf("</A:ESTADO>");
@@ -988,7 +988,7 @@ namespace DalroFen
                     // myXML is the only copy until the acknowledgement is written back.
                     System.Xml.XmlDocument xmlTimbradoTemp = new System.Xml.XmlDocument();
                     xmlTimbradoTemp.Load(mRutaArchivo);
-                    string XMLSellado = xmlTimbradoTemp.InnerXml.ToString();
+                    string XMLSellado = xmlTimbradoTemp.InnerXml;
 
                     if (File.Exists(mRutaArchivo))
                     {
@@ -1072,7 +1072,7 @@ namespace DalroFen
 
                     System.Xml.XmlDocument xmlTimbradoTemp = new System.Xml.XmlDocument();
                     xmlTimbradoTemp.Load(mRutaArchivo);
-                    string XMLSellado = xmlTimbradoTemp.InnerXml.ToString();
+                    string XMLSellado = xmlTimbradoTemp.InnerXml;
 
                     if (File.Exists(mRutaArchivo))
                     {
