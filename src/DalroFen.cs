@@ -202,9 +202,6 @@ namespace DalroFen
                             mDescripcionError = xmlTimbradoWS.InnerText;
                             return;
                         }
-                        // The declaration is added by hand because an element's OuterXml never
-                        // carries one.
-                        myKey = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + xmlTimbradoWS.OuterXml;
 
                         string strFileContent = File.ReadAllText(strFileTemp);
                         string strComplement = "</nomina:Nomina>";
@@ -251,15 +248,10 @@ namespace DalroFen
             string mResultado;
             string strFile;
             XmlElement xmlTimbrado, xmlTimbradoWS;
-            CFDIWebServiceHeader h;
             string myKey;
 
             strFile = mRutaArchivo;
             string strFileTemp = Path.GetDirectoryName(strFile) + "\\" + Path.GetFileNameWithoutExtension(strFile) + ".xml";
-
-            h = new CFDIWebServiceHeader();
-            h.Username = mUser;
-            h.Password = mpwd;
 
             try
             {
@@ -272,8 +264,6 @@ namespace DalroFen
                 string RutaCadenaOriginal;
 
 
-                strFile = mRutaArchivo;
-                strFileTemp = Path.GetDirectoryName(strFile) + "\\" + Path.GetFileNameWithoutExtension(strFile) + ".xml";
                 string mXmlCfdi = File.ReadAllText(strFile);
 
                 string rutaCadenaOriginalXslt = "";
@@ -364,7 +354,6 @@ namespace DalroFen
 
                 XmlDocument xmlDocSellado = new XmlDocument();
                 xmlDocSellado.Load(strFileTemp);
-                string strXMLSellado = xmlDocSellado.InnerXml;
 
                 XmlElement myXML = xmlDocSellado.DocumentElement;                
                 DocumentService WS = new DocumentService(mModoPruebas ? mRutaRetTimbrarPruebas : mRutaRetTimbrarProd);
@@ -396,7 +385,6 @@ namespace DalroFen
                     return;
                 }
 
-                myKey = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + xmlTimbradoWS.OuterXml;
                 // The stamp is spliced into the saved text as a string. Tags with a different
                 // prefix than the ones tested here get no insertion.
                 string XMLTimbrado = File.ReadAllText(strFileTemp);
@@ -461,7 +449,7 @@ namespace DalroFen
 
             try
             {
-                myKey = Sat.MakePipeStringFromXml(strFileTemp);
+                Sat.MakePipeStringFromXml(strFileTemp);
 
                 System.Xml.XmlDocument xmlTimbradoTemp = new System.Xml.XmlDocument();
                 xmlTimbradoTemp.Load(strFileTemp);
@@ -622,7 +610,7 @@ namespace DalroFen
 
             try
             {
-                myKey = Sat.MakePipeStringFromXml(strFileTemp);
+                Sat.MakePipeStringFromXml(strFileTemp);
 
                 System.Xml.XmlDocument xmlTimbradoTemp = new System.Xml.XmlDocument();
                 xmlTimbradoTemp.Load(strFileTemp);
@@ -666,8 +654,6 @@ namespace DalroFen
                     mDescripcionError = xmlTimbradoWS.InnerText;
                     return;
                 }
-
-                myKey = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + xmlTimbradoWS.OuterXml;
 
                 XMLOriginal = File.ReadAllText(strFileTemp);
                 string strComplement = "</nomina:Nomina>";
@@ -813,7 +799,6 @@ namespace DalroFen
 
                     //Get status cancellation
                     var searchStatusModel = MessageJsonSearchStatus();
-                    var printedExpression = searchStatusModel.PrintedExpression;
                     var uri = GetUri(SignType.Status);
                     var sendRes = ReadResponse(new CancellationsSearchStatus(uri).SendRequest(searchStatusModel, mToken));
                     var responseDeserialize = Util.Util.DeserializerJson(sendRes);
@@ -988,7 +973,6 @@ namespace DalroFen
                     // myXML is the only copy until the acknowledgement is written back.
                     System.Xml.XmlDocument xmlTimbradoTemp = new System.Xml.XmlDocument();
                     xmlTimbradoTemp.Load(mRutaArchivo);
-                    string XMLSellado = xmlTimbradoTemp.InnerXml;
 
                     if (File.Exists(mRutaArchivo))
                     {
@@ -1072,7 +1056,6 @@ namespace DalroFen
 
                     System.Xml.XmlDocument xmlTimbradoTemp = new System.Xml.XmlDocument();
                     xmlTimbradoTemp.Load(mRutaArchivo);
-                    string XMLSellado = xmlTimbradoTemp.InnerXml;
 
                     if (File.Exists(mRutaArchivo))
                     {
@@ -1178,14 +1161,11 @@ namespace DalroFen
             // than the raw bytes of the file.
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.Load(pathDocument);
-            string result = null;
-            result = Util.Util.ConvertTo64Base(xmlDocument.InnerXml);
             return Util.Util.ConvertTo64Base(xmlDocument.InnerXml);
         }
 
         private string GetPrintedExpression()
         {
-            string result = string.Empty;
             string xmlRfc = string.Empty;
             string xmlTotal = string.Empty;
 
@@ -1196,8 +1176,7 @@ namespace DalroFen
             // Builds a query with four parameters: re is the issuer RFC from the input string, rr
             // and tt are the receptor Rfc and Total read from the stamped CFDI, and id is the UUID
             // being cancelled.
-            result = string.Format("?re={0}&rr={1}&tt={2}&id={3}", mRfc, xmlRfc, xmlTotal, mUuid);
-            return result;
+            return string.Format("?re={0}&rr={1}&tt={2}&id={3}", mRfc, xmlRfc, xmlTotal, mUuid);
         }
 
         public void LeerUrl()
