@@ -111,7 +111,7 @@ namespace DalroFen
             XmlElement xmlTimbrado, xmlTimbradoWS;
             CFDIService WS;
             CFDIWebServiceHeader h;
-            string myKey;
+            string strTimbre;
             string CadenaOriginal;
             string RutaCadenaOriginal;
             string strFileTemp;
@@ -194,10 +194,10 @@ namespace DalroFen
                         }
                         // Se prepara el documento que se va a timbrar.
                         xmlTimbradoWS = WS.GetTimbre(myXML);
-                        myKey = xmlTimbradoWS.InnerXml;
+                        strTimbre = xmlTimbradoWS.InnerXml;
                         // Any <MESSAGE> element in the reply is treated as a rejection, and the
                         // reply's text is reported as the error.
-                        if (myKey.ToUpper().Contains("<MESSAGE>"))
+                        if (strTimbre.ToUpper().Contains("<MESSAGE>"))
                         {
                             mDescripcionError = xmlTimbradoWS.InnerText;
                             return;
@@ -248,7 +248,7 @@ namespace DalroFen
             string mResultado;
             string strFile;
             XmlElement xmlTimbrado, xmlTimbradoWS;
-            string myKey;
+            string strTimbre;
 
             strFile = mRutaArchivo;
             string strFileTemp = Path.GetDirectoryName(strFile) + "\\" + Path.GetFileNameWithoutExtension(strFile) + ".xml";
@@ -256,7 +256,7 @@ namespace DalroFen
             try
             {
                 SelloCFDI.SelloCFDI oSellado = new SelloCFDI.SelloCFDI();
-                string strXsltSellado = "";
+                string strComplement = "";
                 string xPathCadenaOriginal;
                 string xPathCertificado;
                 string mResCadOriginal;
@@ -357,10 +357,10 @@ namespace DalroFen
 
                 XmlElement myXML = xmlDocSellado.DocumentElement;                
                 DocumentService WS = new DocumentService(mModoPruebas ? mRutaRetTimbrarPruebas : mRutaRetTimbrarProd);
-                WebSoapHeader h_T = new WebSoapHeader();
-                h_T.Username = mUser;
-                h_T.Password = mpwd;
-                WS.WebSoapHeaderValue = h_T;
+                WebSoapHeader h = new WebSoapHeader();
+                h.Username = mUser;
+                h.Password = mpwd;
+                WS.WebSoapHeaderValue = h;
                 xmlTimbrado = WS.Login();
                 mResultado = xmlTimbrado.InnerXml;
                 if (mResultado.ToUpper().Contains("<TOKEN>"))
@@ -368,8 +368,8 @@ namespace DalroFen
                     int i = mResultado.IndexOf("<token>") + 7;
                     int j = mResultado.IndexOf("</token>");
                     mResultado = mResultado.Substring(i, j - i);
-                    h_T.AuthenticatedToken = mResultado;
-                    WS.WebSoapHeaderValue = h_T;
+                    h.AuthenticatedToken = mResultado;
+                    WS.WebSoapHeaderValue = h;
                 }
                 else
                 {
@@ -378,8 +378,8 @@ namespace DalroFen
                 }
                 // Se prepara el documento que se va a timbrar.
                 xmlTimbradoWS = WS.StampDocument(myXML);
-                myKey = xmlTimbradoWS.InnerXml;
-                if (myKey.ToUpper().Contains("<MESSAGE>"))
+                strTimbre = xmlTimbradoWS.InnerXml;
+                if (strTimbre.ToUpper().Contains("<MESSAGE>"))
                 {
                     mDescripcionError = xmlTimbradoWS.InnerText;
                     return;
@@ -391,14 +391,14 @@ namespace DalroFen
 
                 if (XMLTimbrado.Contains("</nomina:Nomina>"))
                 {
-                    strXsltSellado = "</nomina:Nomina>";
-                    int pos = XMLTimbrado.IndexOf(strXsltSellado);
+                    strComplement = "</nomina:Nomina>";
+                    int pos = XMLTimbrado.IndexOf(strComplement);
                     XMLTimbrado = XMLTimbrado.Insert(pos + 16, xmlTimbradoWS.OuterXml);
                 }
                 else if (XMLTimbrado.Contains("</cfdi:Comprobante>"))
                 {
-                    strXsltSellado = "</cfdi:Comprobante>";
-                    int pos = XMLTimbrado.IndexOf(strXsltSellado);
+                    strComplement = "</cfdi:Comprobante>";
+                    int pos = XMLTimbrado.IndexOf(strComplement);
                     string strComplemento = "<cfdi:Complemento>" + xmlTimbradoWS.OuterXml + "</cfdi:Complemento>";
 
                     if (pos > 0)
@@ -406,8 +406,8 @@ namespace DalroFen
                 }
                 else if (XMLTimbrado.Contains("</retenciones:Retenciones>"))
                 {
-                    strXsltSellado = "</retenciones:Retenciones>";
-                    int pos = XMLTimbrado.IndexOf(strXsltSellado);
+                    strComplement = "</retenciones:Retenciones>";
+                    int pos = XMLTimbrado.IndexOf(strComplement);
                     string strComplemento = "<retenciones:Complemento>" + xmlTimbradoWS.OuterXml + "</retenciones:Complemento>";
 
                     if (pos > 0)
@@ -436,7 +436,7 @@ namespace DalroFen
             string mResultado, RutaCFDIConAddenda, RutaCadenaOriginal;
             string strFile;
             XmlElement xmlTimbrado, xmlTimbradoWS;
-            string myKey, XMLOriginal;
+            string strTimbre, XMLOriginal;
             global::DalroFen.CfdiWebService33.CfdiWebService CWS =
                new global::DalroFen.CfdiWebService33.CfdiWebService();
             System.Xml.XmlElement myXML;
@@ -496,27 +496,27 @@ namespace DalroFen
 
                 // Se prepara el documento que se va a timbrar.
                 xmlTimbradoWS = CWS.StampDocument(myXML);
-                myKey = xmlTimbradoWS.InnerXml;
-                if (myKey.ToUpper().Contains("<MESSAGE>"))
+                strTimbre = xmlTimbradoWS.InnerXml;
+                if (strTimbre.ToUpper().Contains("<MESSAGE>"))
                 {
                     mDescripcionError = xmlTimbradoWS.InnerText;
                     return;
                 }
-                myKey = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + xmlTimbradoWS.OuterXml;
+                strTimbre = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + xmlTimbradoWS.OuterXml;
 
                 if (mGuardarLog)
                 {
                     RutaCadenaOriginal = Application.StartupPath + "\\Log_CFDITimbrado.txt";
-                    Modulo.ConstruirArchivoTexto(RutaCadenaOriginal, myKey, ref mDescripcionError);
+                    Modulo.ConstruirArchivoTexto(RutaCadenaOriginal, strTimbre, ref mDescripcionError);
                 }
 
                 XMLOriginal = File.ReadAllText(strFileTemp);
 
                 // When the service returns a whole comprobante, it replaces the local text instead
                 // of being spliced into it.
-                if(myKey.Contains("cfdi:Comprobante"))
+                if(strTimbre.Contains("cfdi:Comprobante"))
                 {
-                    XMLOriginal = myKey;
+                    XMLOriginal = strTimbre;
                 }
                 else
                 {
@@ -598,7 +598,7 @@ namespace DalroFen
             string mResultado, RutaCFDIConAddenda, RutaCadenaOriginal;
             string strFile;
             XmlElement xmlTimbrado, xmlTimbradoWS;
-            string myKey, XMLOriginal;
+            string strTimbre, XMLOriginal;
             global::DalroFen.CfdiWebService33.CfdiWebService CWS = new global::DalroFen.CfdiWebService33.CfdiWebService();
 
             strFile = mRutaArchivo;
@@ -648,8 +648,8 @@ namespace DalroFen
                 }
                 // Se prepara el documento que se va a timbrar.
                 xmlTimbradoWS = CWS.StampDocument(myXML);
-                myKey = xmlTimbradoWS.InnerXml;
-                if (myKey.ToUpper().Contains("<MESSAGE>"))
+                strTimbre = xmlTimbradoWS.InnerXml;
+                if (strTimbre.ToUpper().Contains("<MESSAGE>"))
                 {
                     mDescripcionError = xmlTimbradoWS.InnerText;
                     return;
