@@ -769,13 +769,13 @@ namespace DalroFen
                     }
 
                     // GetLeftPart(Authority) keeps only scheme, host and port and drops the path
-                    // of the SOAP endpoint. The REST paths from LoadUriColletion are then appended
+                    // of the SOAP endpoint. The REST paths from LoadUriCollection are then appended
                     // to that root.
                     BaseUri = new System.Uri(CWS.Url).GetLeftPart(UriPartial.Authority);
                     // This must run before any GetUri call. The dictionary is static and stays
                     // null until this point, so GetUri would throw NullReferenceException without
                     // it.
-                    LoadUriColletion();
+                    LoadUriCollection();
 
                     System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     CWS.WebSoapHeaderValue = h;
@@ -1090,26 +1090,26 @@ namespace DalroFen
         }
         #endregion
 
-        private static Dictionary<string, string> _signColletion;
+        private static Dictionary<string, string> _signCollection;
         private string BaseUri { get; set; }
 
-        private static void LoadUriColletion()
+        private static void LoadUriCollection()
         {
             // The dictionary is rebuilt on every call, so Add never meets a key left over from an
             // earlier cancellation. It is static, so all instances share the last table built.
-            _signColletion = new Dictionary<string, string>();
-            _signColletion.Add(SignType.Cancel.ToString(), "/cancellations/POST/documents");
-            _signColletion.Add(SignType.ApprovalsOrReject.ToString(), "/cancellations/POST/ApprovalsOrRejections");
-            _signColletion.Add(SignType.RelatedCfdiSearch.ToString(), "/cancellations/POST/RelatedCfdiSearch");
-            _signColletion.Add(SignType.Status.ToString(), "/cancellationsSearch/POST/Status");
-            _signColletion.Add(SignType.Request.ToString(), "/cancellationsSearch/POST/Request");
+            _signCollection = new Dictionary<string, string>();
+            _signCollection.Add(SignType.Cancel.ToString(), "/cancellations/POST/documents");
+            _signCollection.Add(SignType.ApprovalsOrReject.ToString(), "/cancellations/POST/ApprovalsOrRejections");
+            _signCollection.Add(SignType.RelatedCfdiSearch.ToString(), "/cancellations/POST/RelatedCfdiSearch");
+            _signCollection.Add(SignType.Status.ToString(), "/cancellationsSearch/POST/Status");
+            _signCollection.Add(SignType.Request.ToString(), "/cancellationsSearch/POST/Request");
         }
 
         public string GetUri(SignType sign)
         {
             // The enum name is the key. The result is BaseUri plus a fixed path, for example the
             // authority of the cancel endpoint followed by "/cancellationsSearch/POST/Status".
-            return BaseUri + _signColletion[sign.ToString()];
+            return BaseUri + _signCollection[sign.ToString()];
         }
 
         private CancelInput MessageJsonCancellation()
@@ -1181,16 +1181,14 @@ namespace DalroFen
 
         public void LeerUrl()
         {
-            string mRutaArchivo;
-            // This local variable shadows the field of the same name, so the document path set in
-            // the constructor is left untouched.
-            mRutaArchivo = Application.StartupPath + "\\RutasPac.xml";
-            mRutaTimbrarPruebas = Sat.GetXmlAttribute(mRutaArchivo, "TimbrarPruebas", "LEVICOM");
-            mRutaTimbrarProd = Sat.GetXmlAttribute(mRutaArchivo, "TimbrarProd", "LEVICOM");
-            mRutaCancelaPruebas = Sat.GetXmlAttribute(mRutaArchivo, "CancelaPruebas", "LEVICOM");
-            mRutaCancelaProd = Sat.GetXmlAttribute(mRutaArchivo, "CancelaProd", "LEVICOM");
-            mRutaRetTimbrarPruebas = Sat.GetXmlAttribute(mRutaArchivo, "RetTimbrarPruebas", "LEVICOM");
-            mRutaRetTimbrarProd = Sat.GetXmlAttribute(mRutaArchivo, "RetTimbrarProd", "LEVICOM");
+            string rutaRutasPac;
+            rutaRutasPac = Application.StartupPath + "\\RutasPac.xml";
+            mRutaTimbrarPruebas = Sat.GetXmlAttribute(rutaRutasPac, "TimbrarPruebas", "LEVICOM");
+            mRutaTimbrarProd = Sat.GetXmlAttribute(rutaRutasPac, "TimbrarProd", "LEVICOM");
+            mRutaCancelaPruebas = Sat.GetXmlAttribute(rutaRutasPac, "CancelaPruebas", "LEVICOM");
+            mRutaCancelaProd = Sat.GetXmlAttribute(rutaRutasPac, "CancelaProd", "LEVICOM");
+            mRutaRetTimbrarPruebas = Sat.GetXmlAttribute(rutaRutasPac, "RetTimbrarPruebas", "LEVICOM");
+            mRutaRetTimbrarProd = Sat.GetXmlAttribute(rutaRutasPac, "RetTimbrarProd", "LEVICOM");
         }
     }
 }
